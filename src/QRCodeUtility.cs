@@ -14,8 +14,8 @@ namespace com.seltenex.QR
 {
     public static class QRCodeUtility
     {
-        private static readonly byte[] Key = Convert.FromBase64String("<AES_256_KEY_BASE64>"); // contoh key AES-256
-        private static readonly byte[] IV = Convert.FromBase64String("<AES_IV_BASE64>"); // IV 16 byte
+        private static readonly byte[] Key = Convert.FromBase64String("mHwHZdT2wK/O5py7iWfTZULS5ilQvBzhcnNZZS0N1Qs="); // contoh key AES-256
+        private static readonly byte[] IV = Convert.FromBase64String("FIzIytg7A2zPSluY9ex+6g=="); // IV 16 byte
 
         public static string Encode(string plainText)
         {
