@@ -29,15 +29,10 @@ namespace QuestPDF.Infrastructure
         Millimetre
     }
 
+    // No text is drawn, so the style keeps nothing.
     public class TextStyle
     {
-        internal float Size = 12;
-
-        public TextStyle FontSize(float size)
-        {
-            Size = size;
-            return this;
-        }
+        public TextStyle FontSize(float size) => this;
     }
 
     public interface IDocumentContainer
@@ -128,7 +123,6 @@ namespace QuestPDF.Fluent
         internal double Width;
         internal double Height;
         internal double MarginPt;
-        internal TextStyle TextStyle = new TextStyle();
         internal readonly Container Body = new Container();
 
         private static double Points(float value, Unit unit) => value * 72 / 25.4;
@@ -140,7 +134,7 @@ namespace QuestPDF.Fluent
         }
 
         public void Margin(float value, Unit unit) => MarginPt = Points(value, unit);
-        public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => TextStyle = handler(TextStyle);
+        public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => handler(new TextStyle());
         public IContainer Content() => Body;
     }
 
