@@ -49,13 +49,14 @@ namespace com.seltenex.QR
         {
             plainText = null;
 
+            // Key and IV errors throw; only a bad code returns false
+            using var aes = Aes.Create();
+            aes.Key = GetKeys();
+            aes.IV = GetIV();
+            aes.Padding = PaddingMode.PKCS7;
+
             try
             {
-                using var aes = Aes.Create();
-                aes.Key = GetKeys();
-                aes.IV = GetIV();
-                aes.Padding = PaddingMode.PKCS7;
-
                 using var decryptor = aes.CreateDecryptor();
                 byte[] encryptedBytes = Base64UrlDecode(encodedText);
 
