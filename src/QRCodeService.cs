@@ -28,13 +28,13 @@ namespace com.seltenex.QR
             ConfigData = config;
         }
 
-        private byte[] GetKeys() => Convert.FromBase64String(ConfigData["Qr:EncryptKey"] ?? throw new ArgumentNullException($"No Environment Variable Qris:EncryptKey"));
+        private byte[] GetKey() => Convert.FromBase64String(ConfigData["Qr:EncryptKey"] ?? throw new ArgumentNullException($"No Environment Variable Qris:EncryptKey"));
         private byte[] GetIV() => Convert.FromBase64String(ConfigData["Qr:EncryptIv"] ?? throw new ArgumentNullException($"No Environment Variable Qris:EncryptIv"));
 
         public string Encode(string plainText) // Plaintext string can be any raw string
         {
             using var aes = Aes.Create();
-            aes.Key = GetKeys(); ;
+            aes.Key = GetKey(); ;
             aes.IV = GetIV();
             aes.Padding = PaddingMode.PKCS7;
 
@@ -51,7 +51,7 @@ namespace com.seltenex.QR
 
             // Key and IV errors throw; only a bad code returns false
             using var aes = Aes.Create();
-            aes.Key = GetKeys();
+            aes.Key = GetKey();
             aes.IV = GetIV();
             aes.Padding = PaddingMode.PKCS7;
 
