@@ -34,7 +34,7 @@ namespace com.seltenex.QR
         public string Encode(string plainText) // Plaintext string can be any raw string
         {
             using var aes = Aes.Create();
-            aes.Key = GetKey(); ;
+            aes.Key = GetKey();
             aes.IV = GetIV();
             aes.Padding = PaddingMode.PKCS7;
 
@@ -113,9 +113,7 @@ namespace com.seltenex.QR
             using var qrCodeData = qrGenerator.CreateQrCode(value, QRCodeGenerator.ECCLevel.Q);
             using var qrCode = new PngByteQRCode(qrCodeData);
 
-            byte[] qrBytes = qrCode.GetGraphic(pixelsPerModule: 20);
-
-            return qrBytes;
+            return qrCode.GetGraphic(pixelsPerModule: 20);
         }
 
         private static Font LoadDefaultFont()

@@ -129,7 +129,6 @@ namespace com.seltenex.QR
 
                 ctx.DrawText(options, customInput, Color.Black);
             });
-            using var image2 = finalImage.CloneAs<SixLabors.ImageSharp.PixelFormats.Rgb24>();
 
             // Ubah gambar ke PNG byte array
             using var outputStream = new MemoryStream();

@@ -12,7 +12,7 @@ namespace com.seltenex.QR.DTOs
         }
         internal byte[] GetBytes()
         {
-            return (Data);
+            return Data;
         }
     }
 }
