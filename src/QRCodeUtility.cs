@@ -102,14 +102,14 @@ namespace com.seltenex.QR
             Font font = LoadDefaultFont(); // bisa ganti sesuai font yang tersedia
 
             // Ukur tinggi teks
-            var textomsize = TextMeasurer.MeasureSize(customInput, new TextOptions(font)
+            var textSize = TextMeasurer.MeasureSize(customInput, new TextOptions(font)
             {
                 WrappingLength = qrImage.Width
             });
 
             int padding = 100; // ruang untuk teks
             int finalWidth = qrImage.Width;
-            int finalHeight = qrImage.Height + (int)textomsize.Height + padding;
+            int finalHeight = qrImage.Height + (int)textSize.Height + padding;
 
             using var finalImage = new Image<Rgba32>(finalWidth, finalHeight);
 
