@@ -130,13 +130,13 @@ namespace com.seltenex.QR
             {
                 customInput = input;
             }
-            // 1. Load QR image
+            // Load QR image
             using var qrImage = Image.Load<Rgba32>(GenerateQRImage(input, ForceEncode));
 
-            // 2. Font (embedded resource)
+            // Font (embedded resource)
             var font = LoadDefaultFont();
 
-            // 3. Text measurement
+            // Text measurement
             var textOptions = new TextOptions(font)
             {
                 WrappingLength = qrImage.Width
@@ -144,7 +144,7 @@ namespace com.seltenex.QR
 
             FontRectangle textSize = TextMeasurer.MeasureSize(customInput, textOptions);
 
-            // 4. Final canvas size
+            // Final canvas size
             int padding = 100;
             int finalWidth = qrImage.Width;
             int finalHeight = qrImage.Height + (int)textSize.Height + padding;
